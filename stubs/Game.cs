@@ -48,9 +48,8 @@ public sealed class VideoInfoEntry : ItemDataEntry
 {
     public VideoHandle videoID;
     public float maxTime, timeLeft;
-    public bool dirty;
 
-    public void SetDirty() => dirty = true;
+    public void SetDirty() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetString() => $"{timeLeft:0}/{maxTime:0}s";
@@ -137,10 +136,9 @@ public sealed class Clip(ClipID clipID, bool isNew, int ownerActor, CameraRecord
 {
     public readonly ClipID clipID = clipID;
     public bool isRecording, encoded, local, valid;
-    public ContentBuffer? contentBuffer;
 
     public string GetClipDirectory() => Path.Combine(recording.GetDirectory(), clipID.id.ToString());
-    public void SetContentBufffer(ContentBuffer buffer) => contentBuffer = buffer;
+    public void SetContentBufffer(ContentBuffer buffer) { }
     public void SetValid(bool value) => valid = value;
 }
 

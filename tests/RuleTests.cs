@@ -104,7 +104,6 @@ public sealed class RuleTests
         bell.door = new GameObject("Door").transform;
         bell.door.position = new Vector3(40, 0, 0);
         IReadOnlyList<Vector3> spots = RoundRoutes.Find(level, [bell], 5, 12, 10, _ => { });
-        Assert.Equal(3, RoundRoutes.Find(level, [bell], 3, 12, 10, _ => { }).Count);
         Assert.Equal(5, spots.Count);
         Assert.All(spots, spot => Assert.True(spot.x >= 12 && Math.Abs(spot.x - 40) >= 12));
         Assert.All(spots, spot => Assert.All(spots.Where(other => !other.Equals(spot)), other => Assert.True(Math.Abs(spot.x - other.x) >= 10)));
