@@ -26,10 +26,10 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Room = Photon.Realtime.Room;
 
-[ContentWarningPlugin("site.norlano.FoundFootageFixV2", "2.0.0", false)]
+[ContentWarningPlugin(Id, Release, false)]
 [BepInPlugin(Id, DisplayName, Release)]
 [BepInDependency("RugbugRedfern.MyceliumNetworking", "1.0.14")]
-[BepInIncompatibility("jp.sysatro.cw.FoundFootage")]
+[BepInIncompatibility(LegacyId)]
 public sealed partial class Plugin : BaseUnityPlugin
 {
     internal const string Id = "site.norlano.FoundFootageFixV2";
