@@ -46,7 +46,7 @@ public sealed partial class Plugin
             }
             if (!Stable()) yield break;
             int cameraLimit = RoundPlacement.CameraLimit(this.camerasPerRound.Value);
-            IReadOnlyList<Vector3> positions = RoundRoutes.Find(level, bells, cameraLimit, this.minBellDistance.Value, this.minCameraSpacing.Value, this.LoggerForSelection);
+            IReadOnlyList<Vector3> positions = RoundRoutes.Find(level, bells, cameraLimit, this.minBellDistance.Value, this.minCameraSpacing.Value, this.LogSelection);
             // One chance roll per available position, e.g. 5 positions at 0.3 give about 1 or 2
             // selections; TargetCount then combines this with the guarantee.
             int chanceSelected = positions.Count(spot => Plugin.Roll(this.spawnChance.Value));
@@ -54,8 +54,8 @@ public sealed partial class Plugin
             this.Logger.LogInfo($"Found Footage dive {dive.Number}: chance selected {chanceSelected}, camera target {target} (max {cameraLimit}).");
             if (target == 0) yield break;
             HashSet<string> metadata = Protocol.Filters(this.filters.Value);
-            string video = this.language.Value.Trim().ToLowerInvariant();
-            if (video == "auto") video = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
+            string videoLanguage = this.language.Value.Trim().ToLowerInvariant();
+            if (videoLanguage == "auto") videoLanguage = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
             // Each hint is sent only when named in the Context setting: day and player count fall
             // back to 0 and language to null, which "any" also gives.
             SelectionRequest request = new()
@@ -63,7 +63,7 @@ public sealed partial class Plugin
                 day = metadata.Contains("DAY") ? Plugin.CurrentDay() : 0,
                 playerCount = metadata.Contains("PLAYERS_COUNT") ? Plugin.RealPlayers().Length : 0,
                 reason = Plugin.Roll(this.preferDeath.Value) ? "death" : "extract",
-                language = metadata.Contains("LANGUAGE") && video != "any" ? video : null
+                language = metadata.Contains("LANGUAGE") && videoLanguage != "any" ? videoLanguage : null
             };
             int used = 0;
             HashSet<Guid> pending = [];
@@ -106,7 +106,7 @@ public sealed partial class Plugin
                 // Downloads one choice under a new found handle and queues it for placement if
                 // still stable, otherwise discards it; the counter drops even when the coroutine
                 // stops early.
-                IEnumerator Material(SelectionResponse choice, Guid remote)
+                IEnumerator Prepare(SelectionResponse choice, Guid remote)
                 {
                     VideoHandle handle = new(Protocol.MakeFound(Guid.NewGuid()));
                     try
@@ -136,7 +136,7 @@ public sealed partial class Plugin
                             continue;
                         pending.Add(remote);
                         materializing++;
-                        this.StartCoroutine(Material(choice, remote));
+                        this.StartCoroutine(Prepare(choice, remote));
                     }
                     while (prepared.Count > 0)
                     {

@@ -95,7 +95,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     private string secret = "";
     private RoundSchedule rounds = new();
 
-    internal void LoggerForSelection(string message) => this.Logger.LogInfo(message);
+    internal void LogSelection(string message) => this.Logger.LogInfo(message);
 
     private void Awake()
     {
@@ -284,7 +284,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (this.api is not null) MyceliumNetwork.DeregisterNetworkObject(this, Channel, (ushort)0);
     }
 
-    internal void TryRound(RoundArtifactSpawner marker)
+    internal void TryRound(RoundArtifactSpawner spawner)
     {
         this.SyncRoom();
         Level? level = Level.currentLevel;
@@ -292,7 +292,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // CreateFakeVideo.
         if (this.api is null || !PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom || !this.spawnEnabled.Value || level == null || !level.levelIsReady)
             return;
-        Scene scene = marker.gameObject.scene;
+        Scene scene = spawner.gameObject.scene;
         // Begin receives a random index function for slot choice; a null result ends the call
         // without spawning.
         RoundSchedule.Dive? dive = this.rounds.Begin(scene.handle, level.GetInstanceID(), max => UnityEngine.Random.Range(0, max));
