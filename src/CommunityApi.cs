@@ -77,10 +77,10 @@ internal sealed class CommunityApi(Uri origin)
         // The id must be a hyphenated GUID, and the URL must pass Protocol.AllowedMedia for it,
         // before anything is fetched.
         if (!Guid.TryParseExact(choice.videoId, "D", out var id) || !Protocol.AllowedMedia(origin, id, choice.url)) { done(false); yield break; }
-        using UnityWebRequest temporary = new(choice.url, "GET") { downloadHandler = new DownloadHandlerFile(destination) { removeFileOnAbort = true } };
-        yield return Send(temporary, 30, 33554432, active);
+        using UnityWebRequest request = new(choice.url, "GET") { downloadHandler = new DownloadHandlerFile(destination) { removeFileOnAbort = true } };
+        yield return Send(request, 30, 33554432, active);
         // Active is checked again because the caller may have stopped while the download ran.
-        done(active() && temporary.result == UnityWebRequest.Result.Success && temporary.downloadedBytes <= 33554432 && ValidWebm(destination));
+        done(active() && request.result == UnityWebRequest.Result.Success && request.downloadedBytes <= 33554432 && ValidWebm(destination));
     }
 
     internal IEnumerator Pick(SelectionRequest input, Action<SelectionResponse> done, Func<bool> active)
@@ -125,7 +125,7 @@ internal sealed class CommunityApi(Uri origin)
         // A batch larger than count is dropped entirely. Excluded, malformed, disallowed and
         // repeated ids are skipped. For example, excluding A, a reply of A, B, B with count 3
         // yields just B.
-        foreach (var clip in batch.clips.Length <= count ? batch.clips : Array.Empty<SelectionResponse>()) if (clip != null && !excluded.Contains(clip.videoId) && Guid.TryParseExact(clip.videoId, "D", out var other) && Protocol.AllowedMedia(origin, other, clip.url) && seen.Add(other)) results.Add(clip);
+        foreach (var clip in batch.clips.Length <= count ? batch.clips : Array.Empty<SelectionResponse>()) if (clip != null && !excluded.Contains(clip.videoId) && Guid.TryParseExact(clip.videoId, "D", out var id) && Protocol.AllowedMedia(origin, id, clip.url) && seen.Add(id)) results.Add(clip);
         done(results);
     }
 
